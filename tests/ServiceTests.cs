@@ -20,7 +20,7 @@ public class ServiceTests
     private readonly List<string> output = new List<string>();
     private readonly int port = new Random().Next(20000, 60000);
 
-    internal static string Encrypt(string value)
+    private static string Encrypt(string value)
     {
         return "encrypted:" + Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value), null, DataProtectionScope.LocalMachine));
     }
@@ -65,8 +65,11 @@ public class ServiceTests
     {
         for (int i = 0; i < 300; i++, Thread.Sleep(100))
             lock (output)
-                if (output.Any(line => line.Contains(text)))
-                    return output.FindIndex(line => line.Contains(text));
+            {
+                int index = output.FindIndex(line => line.Contains(text));
+                if (index >= 0)
+                    return index;
+            }
         throw new TimeoutException(text);
     }
 
